@@ -10,9 +10,8 @@ namespace DepParamDuplicateCleanup
     {
         public static List<TextualToothWorkParameter> GetDuplicateDepParams(this ToothWork tw)
         {
-            // Keeps parameters whose dependents have more than one distinct string; identical
-            // repeats alone do not qualify.
-            return tw.TextualParameters.Where(p => p.DependentParameterList.GroupBy(dp => dp.DependentParameterString).Count() > 1).ToList();
+            // Keeps parameters that hold any dependent string more than once.
+            return tw.TextualParameters.Where(p => p.DependentParameterList.GroupBy(dp => dp.DependentParameterString).Any(g => g.Count() > 1)).ToList();
         }
 
         public static int GetDepParamId(this TextualDependentToothWorkParameter param)

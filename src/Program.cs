@@ -251,19 +251,15 @@ namespace DepParamDuplicateCleanup
                         // Self-join of the dependent list on DependentParameterString: for each
                         // pair with the same string, the entry with the smaller id is kept as a
                         // deletion candidate. With ids 5, 9 and 12 sharing one string, pairs
-                        // (5,9), (5,12) and (9,12) give 5, 5 and 9, so 12 survives and 5 appears
-                        // twice in the list.
+                        // (5,9), (5,12) and (9,12) give 5, 5 and 9; Distinct keeps each once, so
+                        // 5 and 9 go and 12 survives.
                         var list=dup.DependentParameterList.Join(dup.DependentParameterList, dupes => dupes.DependentParameterString, fullTable => fullTable.DependentParameterString, (dupes, fullTable) => new {
                             dupes = dupes,
                             fullTable = fullTable
-                        }).Where(c=>Helper.GetDepParamId(c.dupes)<Helper.GetDepParamId(c.fullTable)).Select(c=>c.dupes).ToList();
+                        }).Where(c=>Helper.GetDepParamId(c.dupes)<Helper.GetDepParamId(c.fullTable)).Select(c=>c.dupes).Distinct().ToList();
                         // Removing from the collection before deleting keeps the in-memory parent
-                        // from still holding the rows that are deleted below. A repeated entry's
-                        // second Remove finds nothing to remove.
+                        // from still holding the rows that are deleted below.
                         list.ForEach(i => dup.DependentParameterList.Remove(i));
-                        // Duplicate entries from the join are added here as they are, so
-                        // depListForDeletion can hold the same object more than once and the
-                        // restore script can repeat its INSERT.
                         depListForDeletion.AddRange(list);
                     }
                 }
@@ -294,10 +290,9 @@ namespace DepParamDuplicateCleanup
 
                     foreach (var depParam in depListForDeletion)
                     {
-                        // The restore script takes the ids before Delete and quotes the string
-                        // values with no escaping, so a value that contains a quote gives a broken
-                        // statement in the script.
-                        queries.AppendFormat("INSERT INTO DependentToothWorkParameters VALUES ({0}, {1}, '{2}', '{3}');\r\n", Helper.GetDepParamId(depParam), Helper.GetTextParamId(depParam.ParentParameter), depParam.DependentParameterString, depParam.DependentParamValueString);
+                        // The restore script takes the ids before Delete and doubles the quotes
+                        // inside the string values.
+                        queries.AppendFormat("INSERT INTO DependentToothWorkParameters VALUES ({0}, {1}, '{2}', '{3}');\r\n", Helper.GetDepParamId(depParam), Helper.GetTextParamId(depParam.ParentParameter), depParam.DependentParameterString.Replace("'", "''"), depParam.DependentParamValueString.Replace("'", "''"));
                         session.Delete(depParam);
                     }
                     if (!System.IO.Directory.Exists(cleanupLogfolder))
@@ -366,11 +361,11 @@ namespace DepParamDuplicateCleanup
             {
                 //traverse tree
                 var depParam = textParam.FindDependentParamById(node.Node.ShortName);
-                // A dependent node whose ShortName the definition does not know is removed. Only
-                // this node is added here, not its children.
+                // A dependent node whose ShortName the definition does not know is removed with
+                // its whole subtree.
                 if (depParam == null)
                 {
-                    removableParams.Add(node.Node);
+                    removableParams.AddRange(Helper.Flatten(node));
                 }
                 else
                 {

@@ -1,0 +1,9 @@
+using Xunit;
+namespace DepParamDuplicateCleanup.Tests
+{
+    public class CleanupTests
+    {
+        [Fact]
+        public void Nothing() { }
+    }
+}
