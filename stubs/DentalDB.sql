@@ -14,6 +14,6 @@ INSERT INTO Treatment VALUES (1, '2017-03-01', 'Smile Dental', 'Anna Berg', 'job
 INSERT INTO ToothWork VALUES (1, 1, 'Crown', 'Zirconia'), (2, 2, 'Crown', 'Zirconia'), (3, 3, 'Crown', 'Zirconia');
 INSERT INTO ToothWorkParameters VALUES (1, 1, 'Margin'), (2, 2, 'Margin'), (3, 2, 'Shade'), (4, 3, 'Margin');
 INSERT INTO TextualToothWorkParameter VALUES (1, 'Chamfer'), (2, 'Chamfer'), (3, 'A2'), (4, 'Chamfer');
-INSERT INTO DependentToothWorkParameters VALUES (1, 1, 'Depth', '0.5'), (2, 1, 'Depth.Bevel', 'Yes'), (3, 1, 'Depth', '0.5'),
-  (4, 2, 'Depth', '1.0'), (5, 2, 'Depth', '1.0'), (6, 2, 'Note', 'patient''s wish'), (7, 2, 'Note.Color', 'A1'),
-  (8, 4, 'Depth', '0.5'), (9, 4, 'Depth.Bevel', 'No');
+INSERT INTO DependentToothWorkParameters VALUES (1, 1, 'Depth', '0.5'), (2, 1, 'Depth', '0.5'),
+  (3, 2, 'Depth', '1.0'), (4, 2, 'Depth', '1.0'), (5, 2, 'Note', 'patient''s wish'), (6, 2, 'Note.Color', 'A1'),
+  (7, 4, 'Depth', '0.5'), (8, 4, 'Depth.Bevel', 'No');
