@@ -16,7 +16,7 @@ namespace DentalDB.DataAccess.Model.Treatment
         public string PatientName { get; set; }
 
         /// <summary>The job's folder under DataStoragePath.</summary>
-        public string ProjectName { get; set; }
+        private string ProjectName { get; set; }
 
         /// <summary>The work definitions file in the config folder.</summary>
         public string WorkParamsInfo { get; set; }
@@ -37,7 +37,7 @@ namespace DentalDB.DataAccess.Model.Treatment
 
         public string MaterialString { get; set; }
 
-        public IList<AToothWorkParameter> Parameters { get; set; }
+        private IList<AToothWorkParameter> Parameters { get; set; }
 
         public IEnumerable<TextualToothWorkParameter> TextualParameters
         {
