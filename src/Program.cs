@@ -33,7 +33,7 @@ namespace DepParamDuplicateCleanup
             }
             catch (Exception ex4)
             {
-                Console.WriteLine("Error Loading File: \"" + m + "\"\n\n" + ex4.ToString(), "Error during initialization");
+                Console.WriteLine("Error Loading File: \"" + m + "\"\n\n" + ex4.ToString());
                 return;
             }
             try
@@ -148,6 +148,8 @@ namespace DepParamDuplicateCleanup
                     }
                 }
                 Console.WriteLine(ex.GetExceptionMessageIncludingInnerExceptions());
+                Console.Read();
+                return;
             }
             finally
             {
@@ -163,8 +165,6 @@ namespace DepParamDuplicateCleanup
                 }
             }
 
-            // A failed query leaves the list empty, so a database error also ends up reporting no
-            // issues.
             if (treatmentsIdForCleanup.Count == 0)
             {
                 Console.WriteLine("No issues detected");
@@ -305,10 +305,10 @@ namespace DepParamDuplicateCleanup
                     cleanupLog = Path.Combine(cleanupLogfolder, string.Format("treatmentcleanup-t-{0}-{1}.sql", id, DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)));
                     File.WriteAllText(cleanupLog, queries.ToString());
 
-                    Console.WriteLine(string.Format("Fixed job {0}", id));
                     // Each job commits in its own session and transaction. A failure rolls back
                     // only that job, and the loop goes on with the next one.
                     tx.Commit();
+                    Console.WriteLine(string.Format("Fixed job {0}", id));
                 }
                 catch (Exception ex)
                 {
