@@ -131,7 +131,7 @@ namespace DepParamDuplicateCleanup
                                       HAVING count(1)>1");
                 treatmentsIdForCleanup = fixedTreatmentQuery.List<long>();
                 // Read only. Committing here only ends the transaction, and the session is closed
-                // in finally before any user prompt.
+                // in finally before the cleanup questions.
                 tx.Commit();
 
             }
