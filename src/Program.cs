@@ -22,18 +22,18 @@ namespace DepParamDuplicateCleanup
     {
         static void Main(string[] args)
         {
-            // m holds the path of the file being loaded, so the error message names which of the
-            // two settings files failed.
-            string m = "";
+            // settingsFile holds the path of the file being loaded, so the error message names which
+            // of the two settings files failed.
+            string settingsFile = "";
             try
             {
 
-                ApplicationSettings.LoadOrUpdateApplicationSettings(m = Config.ApplicationSettings.ConfigDir + "\\defaultsettings-db.xml", Config.ApplicationSettings, "DentalDB");
-                ApplicationSettings.LoadOrUpdateApplicationSettings(m = Config.ApplicationSettings.ConfigDir + "\\settings-db.xml", Config.ApplicationSettings, "DentalDB");
+                ApplicationSettings.LoadOrUpdateApplicationSettings(settingsFile = Config.ApplicationSettings.ConfigDir + "\\defaultsettings-db.xml", Config.ApplicationSettings, "DentalDB");
+                ApplicationSettings.LoadOrUpdateApplicationSettings(settingsFile = Config.ApplicationSettings.ConfigDir + "\\settings-db.xml", Config.ApplicationSettings, "DentalDB");
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                Console.WriteLine("Error Loading File: \"" + m + "\"\n\n" + ex4.ToString());
+                Console.WriteLine("Error Loading File: \"" + settingsFile + "\"\n\n" + ex.ToString());
                 return;
             }
             try
