@@ -245,7 +245,7 @@ namespace DepParamDuplicateCleanup
                     var availableParams = workdef.GetTextualParams(false);
                     foreach (TextualToothWorkParameter dup in conflicts)
                     {
-                        var textParam = availableParams.FirstOrDefault((DentalDB.Base.WorkParameters.Model.Treatment.Parameters.TextualWorkTypeParameter p) => (p.ShortName == dup.ParameterString));
+                        var textParam = availableParams.FirstOrDefault(p => p.ShortName == dup.ParameterString);
                         if (textParam == null)
                             continue;
                         // Self-join of the dependent list on DependentParameterString: for each
